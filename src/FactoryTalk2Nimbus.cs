@@ -523,9 +523,9 @@ namespace nsFactoryTalk2Nimbus
         //object to write to windows eventlog
         public static System.Diagnostics.EventLog AppEventLog;
 
-        //the path the exe is running from
+        //the path the exe is running from, set before Main and OnStart log their first lines
 
-        public static string sRunPath = "";
+        public static string sRunPath = Path.GetDirectoryName(typeof(FactoryTalk2Nimbus).Assembly.Location) + Path.DirectorySeparatorChar;
         public static string sIniFile = "";
 
         //just a list of all the alarms in the system
