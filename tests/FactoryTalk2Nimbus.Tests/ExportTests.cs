@@ -109,7 +109,7 @@ namespace FactoryTalk2Nimbus.Tests
         public void NimbusDllGetsTheCommandWithItsPrefix(string exportMethod, string command)
         {
             using (var db = new AlarmDatabase())
-            using (var service = new ServiceRun(exportMethod == null ? "ExportMethod" : "ExportMethod=" + exportMethod, "SQLScanRate=1000", "SQLConnectionString=" + db.ConnectionString))
+            using (var service = new ServiceRun(exportMethod == null ? "ExportMethod" : "ExportMethod=" + exportMethod, "PreStartPollTime=1", "SQLScanRate=1000", "SQLConnectionString=" + db.ConnectionString))
             {
                 service.Start();
                 service.WaitForLog("FactoryTalk2Nimbus is starting, using");
