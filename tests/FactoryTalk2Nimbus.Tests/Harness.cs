@@ -43,7 +43,7 @@ namespace FactoryTalk2Nimbus.Tests
 
         public string NimbusRecord => Path.Combine(Dir, "nimbus-record.txt");
 
-        public Process Start(string program = "mono", string args = "FactoryTalk2Nimbus.exe")
+        private ProcessStartInfo Info(string program, string args)
         {
             var info = new ProcessStartInfo(program, args)
             {
@@ -54,7 +54,12 @@ namespace FactoryTalk2Nimbus.Tests
             info.Environment["MONO_IOMAP"] = "all";
             info.Environment["SCM_STUB_FILE"] = Path.Combine(Dir, "services.txt");
             info.Environment["NIMBUS_STUB_RECORD"] = NimbusRecord;
-            Process = Process.Start(info);
+            return info;
+        }
+
+        public Process Start(string program = "mono", string args = "FactoryTalk2Nimbus.exe")
+        {
+            Process = Process.Start(Info(program, args));
             Process.BeginOutputReadLine();
             return Process;
         }
@@ -62,9 +67,7 @@ namespace FactoryTalk2Nimbus.Tests
         // Runs "mono FactoryTalk2Nimbus.exe option" to its end and gives what it printed.
         public string Command(string option)
         {
-            var info = new ProcessStartInfo("mono", "FactoryTalk2Nimbus.exe " + option) { WorkingDirectory = Dir, RedirectStandardOutput = true };
-            info.Environment["SCM_STUB_FILE"] = Path.Combine(Dir, "services.txt");
-            using (var process = Process.Start(info))
+            using (var process = Process.Start(Info("mono", "FactoryTalk2Nimbus.exe " + option)))
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
