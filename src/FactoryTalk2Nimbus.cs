@@ -7,6 +7,8 @@ using System.Data.SqlClient;
 using System.Net.Sockets;
 using System.Diagnostics;
 using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 
@@ -223,6 +225,7 @@ namespace nsFactoryTalk2Nimbus
                     // creation, and a failure here is ignored.
                     serviceDesc.lpDescription = "Alarms from FactoryTalk to Nimbus Service";
                     ChangeServiceDescription(sv_handle, SERVICE_CONFIG_DESCRIPTION, ref serviceDesc);
+                    CloseServiceHandle(sv_handle);
                 }
                 else
                 {
@@ -251,11 +254,14 @@ namespace nsFactoryTalk2Nimbus
             IntPtr service = OpenService(scman, svcName, SERVICE_DELETE);
             if (service.ToInt32() == 0)
             {
+                CloseServiceHandle(scman);
                 throw new Exception("Could not uninstall service");
             }
             int retVal = DeleteService(service);
+            CloseServiceHandle(service);
             if (retVal == 0)
             {
+                CloseServiceHandle(scman);
                 throw new Exception("Could not uninstall service");
             }
             CloseServiceHandle(scman);
@@ -455,6 +461,8 @@ namespace nsFactoryTalk2Nimbus
 
         }
 
+        // The polling thread and the TCP thread both log, so one write at a time opens the file.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Write(String sFormat, params object[] pArg)
         {
             // The line is written with a time only, because the log file name already holds the
@@ -796,8 +804,8 @@ namespace nsFactoryTalk2Nimbus
 							cEventObject Event;
 
 							// An event ID already in EventObjects is never sent again. The entry
-							// is removed only when the row's stored timestamp is older than the
-							// poll time, which lets the dictionary shrink over time.
+							// is removed when the row's stored timestamp is older than the poll
+							// time, here or after the scan, which lets the dictionary shrink over time.
 							if (EventObjects.TryGetValue(sEventID, out Event))
 							{
 							// This event has been updated before
@@ -823,6 +831,11 @@ namespace nsFactoryTalk2Nimbus
                         }
 
                         sqlDataReader.Close();
+                        // Rows older than the poll time are never returned again, so their entries go.
+                        foreach (String sOldEventID in EventObjects.Where(e => e.Value.dtTicksTimeStamp < dtLastPollTime).Select(e => e.Key).ToList())
+                        {
+                            EventObjects.Remove(sOldEventID);
+                        }
                         bSQLUpdateIsInErrorCondition = false;                      
                     }
                     catch (Exception e)
