@@ -7,7 +7,7 @@ using Xunit;
 
 namespace FactoryTalk2Nimbus.Tests
 {
-    // Polling the alarm table through the SQL Server stand-in and the export methods (issues 3 and 4).
+    // Polling the alarm table through the SQL Server stand-in and the export methods.
     public class ExportTests
     {
         private static string Line(int status, string tag, DateTime utc, int systemType) =>

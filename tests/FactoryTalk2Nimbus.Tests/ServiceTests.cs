@@ -4,7 +4,7 @@ using Xunit;
 
 namespace FactoryTalk2Nimbus.Tests
 {
-    // Start, install, uninstall and the service run (issue 2).
+    // Start, install, uninstall and the service run.
     public class ServiceTests
     {
         [Fact]
