@@ -327,7 +327,7 @@ namespace nsFactoryTalk2Nimbus
                     // the token length. That is acceptable for short acknowledgement lines.
                     byte[] bData = mStream.ToArray();
 
-                    if (EndsWidth(bData, bDelimiter))
+                    if (EndsWith(bData, bDelimiter))
                     {
                         int nLength = bData.Length - bDelimiter.Length;
                         byte[] bNewData = new byte[nLength];
@@ -343,7 +343,7 @@ namespace nsFactoryTalk2Nimbus
             //Function to verify that a particular 
             //byte array has final bytes that
             //match another smaller array called the suffix
-            private static bool EndsWidth(byte[] bValue, byte[] bSuffix)
+            private static bool EndsWith(byte[] bValue, byte[] bSuffix)
             {
                 //value is too small
                 if (bValue.Length < bSuffix.Length) return false;
