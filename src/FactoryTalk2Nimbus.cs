@@ -163,7 +163,7 @@ namespace nsFactoryTalk2Nimbus
         // This method opens the SCM database.
 
         [DllImport("advapi32.dll", SetLastError = true)]
-        public static extern IntPtr OpenSCManager(string lpMachineName, string lpSCDB, int scParameter);
+        public static extern IntPtr OpenSCManager(string lpMachineName, string lpSCDB, int dwDesiredAccess);
 
         // This method creates our service.
         [DllImport("Advapi32.dll", SetLastError = true)]
@@ -184,7 +184,7 @@ namespace nsFactoryTalk2Nimbus
         // This method gets a handle on the service whose status we want to change.
 
         [DllImport("advapi32.dll", SetLastError = true)]
-        public static extern IntPtr OpenService(IntPtr SCHANDLE, string lpSvcName, int dwNumServiceArgs);
+        public static extern IntPtr OpenService(IntPtr SCHANDLE, string lpSvcName, int dwDesiredAccess);
 
         // This method deletes the service.
         [DllImport("advapi32.dll", SetLastError = true)]
@@ -581,7 +581,7 @@ namespace nsFactoryTalk2Nimbus
         private static extern int GetPrivateProfileInt(
         string lpAppName,
         string lpKeyName,
-        int lpDefault,
+        int nDefault,
         string lpFileName);
 
         [DllImport("Nimbus2.DLL", EntryPoint = "SetCommandEntry",
