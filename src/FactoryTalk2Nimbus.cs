@@ -918,7 +918,7 @@ namespace nsFactoryTalk2Nimbus
         {
  			// A Status of -1 (STATUS_NONE) means the row changed neither state in a way that can
  			// be sent, so nothing is exported.
- 			if(Event.Status == -1)
+ 			if(Event.Status == Nimbus.STATUS_NONE)
 			{
 				//Don't send if still unknown
 				return;
