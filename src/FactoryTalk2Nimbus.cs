@@ -640,8 +640,7 @@ namespace nsFactoryTalk2Nimbus
 
             IsRunning = true;
 
-            System.Reflection.Module[] modules = System.Reflection.Assembly.GetExecutingAssembly().GetModules(false);
-            System.Reflection.Module singleModule = modules[0];
+            System.Reflection.Module singleModule = System.Reflection.Assembly.GetExecutingAssembly().GetModules(false)[0];
             // This gives the directory of the executable with a trailing backslash, which the INI
             // and log paths rely on.
             sRunPath = singleModule.FullyQualifiedName.Substring(0,
@@ -660,11 +659,10 @@ namespace nsFactoryTalk2Nimbus
                 sField[i] = GetIniFileString("Nimbus", "T" + i.ToString(), sField[i], sIniFile);
             }
 
-            DateTime dtNow = DateTime.Now;
             // PreStartPollTime is in minutes and lets the first scan go back in time. For example,
             // 30 reads events from the last 30 minutes. The value is kept in UTC so it matches the
             // UTC file times in the table.
-            dtLastPollTime = dtNow.AddMinutes(-GetIniFileInt("SQL", "PreStartPollTime", 0, sIniFile)).ToUniversalTime();
+            dtLastPollTime = DateTime.Now.AddMinutes(-GetIniFileInt("SQL", "PreStartPollTime", 0, sIniFile)).ToUniversalTime();
             iSQLScanRate = GetPrivateProfileInt("SQL", "SQLScanRate", 5000, sIniFile);
             // The scan rate has a minimum of 1000 ms. The delay loop below counts down in 250 ms
             // steps, so a stop request is seen within about 250 ms.
@@ -697,7 +695,7 @@ namespace nsFactoryTalk2Nimbus
             {
                 case Nimbus.EXPORTMETHOD_TCPSOCKET:
                     nimbusthread = new NimbusThread();
-                    new Thread(new ThreadStart(nimbusthread.Run)).Start();
+                    new Thread(nimbusthread.Run).Start();
                     break;
                 case Nimbus.EXPORTMETHOD_GENERICFILE:
                     break;
